@@ -244,7 +244,7 @@ namespace ORBTrader.Launcher
         {
             var now = state.ActiveStep();
             if (now != null) return now.Label + (now.Detail == null ? "" : ": " + now.Detail);
-            foreach (var step in state.Steps) if (step.State != StepState.Wait) return null;
+            foreach (var step in state.Steps) if (step.State != StepState.Pending) return null;
 
             int secs = (int)waited.TotalSeconds;
             if (secs < 1) return "Getting ready…";
