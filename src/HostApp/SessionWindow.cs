@@ -13,7 +13,7 @@ namespace ORBTrader.Launcher
 
         public SessionWindow()
         {
-            CreateHandle(new CreateParams());
+            CreateHandle(new CreateParams { Caption = "ORB Trader session" });
         }
 
         protected override void WndProc(ref Message m)
