@@ -91,13 +91,14 @@ namespace ORBTrader.Launcher
             int read = 0;
             while (!state.Finished)
             {
+                bool exited = runner.HasExited;   // before the last read, so a result written on the way out counts
                 if (File.Exists(events))
                 {
                     string[] lines = File.ReadAllLines(events, Encoding.UTF8);
                     for (; read < lines.Length; read++) state.ApplyLine(lines[read]);
                 }
                 if (state.Finished) break;
-                if (runner.HasExited) { state.Finish(runner.ExitCode, null); break; }
+                if (exited) { state.Finish(runner.ExitCode, null); break; }
                 Thread.Sleep(100);
             }
             state.Finish(0, null);
