@@ -92,6 +92,10 @@ test('headless exit code: a failed result beats exit 0; no result at all is a fa
   const refused = headless("put({ type: 'result', status: 'refused', reason: 'no', exitCode: 1 });");
   assert.equal(refused.code, 1);
   assert.equal(refused.json().result.status, 'refused');
+  const failed = headless("put({ type: 'result', status: 'failed', reason: 'IBKR refused the login' });");
+  assert.deepEqual([failed.code, failed.json().result.exitCode], [1, 1]);
+  const quiet = headless("console.log('usage: release.mjs <command>');");
+  assert.deepEqual([quiet.code, quiet.json().result.status, quiet.json().result.exitCode], [1, 'failed', 1]);
 
   const silent = headless("put({ type: 'step', id: 'release', state: 'active' }); console.error('boom'); process.exitCode = 3;");
   assert.equal(silent.code, 3);

@@ -36,6 +36,17 @@ test('--job-probe runs the op it names: start with a kept login, without one it 
   assert.deepEqual([r.status, r.code, r.reason, r.actions], ['failed', 'no-login', 'No IBKR login is saved', ['change-login']]);
   const stop = run(['--job-probe', 'stop', '--root', none.root, '--data', none.data]);
   assert.deepEqual([stop.code, stop.json().result.status], [0, 'stopped']);
+
+  // A runner that writes its result line in two pieces: the probe waits for the whole line.
+  const halves = file('runner.mjs', `import fs from 'node:fs';
+process.stdin.once('data', (line) => {
+  const text = JSON.stringify({ type: 'result', status: 'started', reason: 'ORB Trader is running', exitCode: 0 }) + '\\n';
+  const events = JSON.parse(line).events;
+  fs.appendFileSync(events, text.slice(0, 30));
+  setTimeout(() => fs.appendFileSync(events, text.slice(30)), 1000);
+});`);
+  const whole = run(['--job-probe', 'start', '--root', kept.root, '--data', kept.data], { DT_LAUNCHER_SCRIPT: halves }, 20000);
+  assert.deepEqual([whole.code, whole.json().result.status, whole.json().result.reason], [0, 'started', 'ORB Trader is running']);
 });
 
 test('--login-line-check: the op line is pure ASCII and a non-ASCII password parses back the same', () => {

@@ -94,8 +94,8 @@ namespace ORBTrader.Launcher
                 bool exited = runner.HasExited;   // before the last read, so a result written on the way out counts
                 if (File.Exists(events))
                 {
-                    string[] lines = File.ReadAllLines(events, Encoding.UTF8);
-                    for (; read < lines.Length; read++) state.ApplyLine(lines[read]);
+                    string[] lines = File.ReadAllText(events, Encoding.UTF8).Split('\n');   // the last piece may be a line still being written
+                    for (; read < lines.Length - (exited ? 0 : 1); read++) state.ApplyLine(lines[read]);
                 }
                 if (state.Finished) break;
                 if (exited) { state.Finish(runner.ExitCode, null); break; }

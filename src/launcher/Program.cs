@@ -432,6 +432,7 @@ namespace ORBTrader.Launcher {
       if (!Finished) Complete("failed", "The start command exited with code " + processExitCode.ToString(CultureInfo.InvariantCulture) + " without reporting a result", lastError, processExitCode, DateTime.UtcNow);
       // A command that reports refused but exits 0 is still a failed start.
       ExitCode = processExitCode == 0 ? (ResultExitCode ?? 0) : processExitCode;
+      if (ExitCode == 0 && Status == "failed") ExitCode = 1;
     }
 
     public void Fail(string reason) {
