@@ -1,9 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.ComTypes;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using ORBTrader.Launcher;
 
 namespace ORBTrader.Launcher
 {

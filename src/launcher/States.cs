@@ -1,18 +1,3 @@
-using System.CodeDom.Compiler;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Runtime;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices.ComTypes;
-using System.Security;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using System.Web;
-using System.Web.Script.Serialization;
-using Microsoft.CSharp;
-using Microsoft.Win32;
-using ORBTrader.Launcher;
-
 namespace ORBTrader.Launcher
 {
     internal enum StepState : int
