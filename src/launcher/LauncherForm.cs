@@ -295,7 +295,7 @@ namespace ORBTrader.Launcher
             if (IsDisposed || !IsHandleCreated) return;
             try
             {
-                BeginInvoke((Delegate)action);
+                BeginInvoke(action);
             }
             catch (InvalidOperationException)
             {

@@ -84,10 +84,10 @@ namespace ORBTrader.Launcher {
         // Keep the launcher's own failures contained and let a start that is
         // already running finish on its own.
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
-        Application.ThreadException += new ThreadExceptionEventHandler((sender, e) => MessageBox.Show(
+        Application.ThreadException += (sender, e) => MessageBox.Show(
           "The launcher window hit an unexpected error:\n\n" + e.Exception.Message +
           "\n\nA start that had already begun keeps running; the tray icon appears when it finishes.",
-          "ORB Trader", MessageBoxButtons.OK, MessageBoxIcon.Error));
+          "ORB Trader", MessageBoxButtons.OK, MessageBoxIcon.Error);
         var window = new LauncherForm(options);
         Application.Run(window);
         GC.KeepAlive(launcherLock);
