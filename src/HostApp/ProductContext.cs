@@ -237,8 +237,7 @@ namespace ORBTrader.Launcher
                 int code = runner.ExitCode;
                 ProductState died = ProductState.Read(setup.StateFile);
 
-                DateTime now = DateTime.UtcNow;
-                DateTime cutoff = now.AddMinutes(-10);
+                DateTime cutoff = DateTime.UtcNow.AddMinutes(-10);
                 restarts.RemoveAll(at => at < cutoff);
 
                 string disposition = relaunchReason == "pin"

@@ -199,10 +199,9 @@ namespace ORBTrader.Launcher
 
             try
             {
-                var file = events;
-                if (File.Exists(file))
+                if (File.Exists(events))
                 {
-                    using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                    using (var stream = new FileStream(events, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                     {
                         stream.Seek(offset, SeekOrigin.Begin);
                         var data = new byte[16384];
@@ -381,11 +380,9 @@ namespace ORBTrader.Launcher
             catch (ArgumentException) { }
 
             int y = 14;
-            var heading = new Label { AutoSize = true, Font = new Font("Segoe UI Semibold", 13.0f), Location = new Point(18, y), Text = "IBKR login" };
-            Controls.Add(heading);
+            Controls.Add(new Label { AutoSize = true, Font = new Font("Segoe UI Semibold", 13.0f), Location = new Point(18, y), Text = "IBKR login" });
             y += 34;
-            var note = Note("ORB Trader signs IB Gateway in to your Interactive Brokers account for you.", 20, y, 420, 20);
-            Controls.Add(note);
+            Controls.Add(Note("ORB Trader signs IB Gateway in to your Interactive Brokers account for you.", 20, y, 420, 20));
             y += 28;
             if (!string.IsNullOrEmpty(failure))
             {
@@ -397,8 +394,7 @@ namespace ORBTrader.Launcher
             string verb = restarts ? "Save and restart" : "Save and start";
             if (restarts)
             {
-                var busy = Note("ORB Trader is running. " + verb + " stops trading, signs in with this login and starts again. Orders resting at IBKR stay where they are.", 20, y, 420, 38);
-                Controls.Add(busy);
+                Controls.Add(Note("ORB Trader is running. " + verb + " stops trading, signs in with this login and starts again. Orders resting at IBKR stay where they are.", 20, y, 420, 38));
                 y += 44;
             }
             Controls.Add(Caption("IBKR username", 20, y));
@@ -429,8 +425,7 @@ namespace ORBTrader.Launcher
             }
             y += 6;
 
-            var explain = Note("Your password is stored in Windows Credential Manager on this PC. After " + verb + ", approve the login in IBKR Mobile on your phone when it asks.", 20, y, 420, 38);
-            Controls.Add(explain);
+            Controls.Add(Note("Your password is stored in Windows Credential Manager on this PC. After " + verb + ", approve the login in IBKR Mobile on your phone when it asks.", 20, y, 420, 38));
             y += 50;
 
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 56, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(0, 12, 12, 0), BackColor = Color.FromArgb(243, 243, 243) };
