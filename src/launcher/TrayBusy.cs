@@ -92,8 +92,8 @@ namespace ORBTrader.Launcher
             return result;
         }
 
-        // <summary>Deterministic evidence path: replay the real progress file, verify the model and
-        // every generated frame without ever binding a tray icon into the Explorer chain.</summary>
+        // Replays a progress file and checks the model and every generated frame, without ever
+        // binding a tray icon into the Explorer chain.
         public static int Check(string file)
         {
             LaunchState state = new LaunchState();
